@@ -1,5 +1,4 @@
 using QuariLia;
-using QuariLia.Utilities;
 using System;
 using System.Collections.Immutable;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using QuariLia.Utilities;
 using QuariLia;
 using RenveLix;
 

@@ -11,7 +11,7 @@ namespace ElvoZo
         /// Only the first field is checked. A "$" followed by a digit still counts here, unlike in
         /// GetTypeAndVersion.
         /// </summary>
-        public static bool IsDollarVersioned(GMRecord record)
+        public static bool IsDollarVersioned(this GMRecord record)
         {
             if (record.Count < 1)
                 return false;
@@ -24,7 +24,7 @@ namespace ElvoZo
         /// A record with no dollar tag, or with a "$" followed by a digit, leaves null and 0. A tag
         /// that is present but unparsable throws instead of returning.
         /// </summary>
-        public static void GetTypeAndVersion(GMRecord record, out string? dollarType, out int versionInt)
+        public static void GetTypeAndVersion(this GMRecord record, out string? dollarType, out int versionInt)
         {
             dollarType = null;
             versionInt = 0;

@@ -1,5 +1,5 @@
 using ElvoZo;
-using static ElvoZo.RenveLix;
+using RenveLix;
 using System.Collections.Generic;
 using System.Linq;
 using System;

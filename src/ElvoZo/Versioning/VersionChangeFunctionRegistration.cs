@@ -43,9 +43,9 @@ namespace ElvoZo.Versioning
 			TypeName = typeName;
 			FromVersion = fromVersion;
 			StepDirection = stepDirection;
-			// Any direction other than UpgradeToHigherVersions counts as a downgrade. E.g.
+			// Any direction other than VersionUp counts as a downgrade. E.g.
 			// Character from 3: upgrading gives ToVersion 4, downgrading gives 2.
-			ToVersion = stepDirection == VersionChangeStepDirection.UpgradeToHigherVersions ?
+			ToVersion = stepDirection == VersionChangeStepDirection.VersionUp ?
 				fromVersion + 1 : fromVersion - 1; // downgrades to lower versions
 		}
 
