@@ -32,7 +32,7 @@ public abstract class GMNode
         this switch
         {
             null => throw new GMNodeNullException(),
-            _ => throw new GMNodeTypeMismatchException(typeof(T))
+            _ => throw new GMNodeTypeMismatchException(GetType(), typeof(T))
         };
 
     /// <summary>

@@ -18,10 +18,7 @@ public class GMNodeNullException : GMNodeException
     }
 }
 
-/// <summary>
-/// Only the expected type is passed, so the message repeats that one name in both places.
-/// </summary>
-public class GMNodeTypeMismatchException(Type t) : GMNodeException($"Type mismatch in JSON tree: {t.Name} seen where {t.Name} expected");
+public class GMNodeTypeMismatchException(Type seen, Type expected) : GMNodeException($"Type mismatch in JSON tree: {seen.Name} seen where {expected.Name} expected");
 
 public class GMNodeFieldNotFoundException : GMNodeException
 {
