@@ -44,8 +44,11 @@ public class GMRecord : GMNode, IEnumerable<GMRecord.Field>
     GMRecord(IEnumerable<GMRecord.Field> fields)
     {
         var fieldList = fields.ToList();
-        // The list is sorted here but duplicate names are not rejected, unlike Add.
+        // The list is sorted here, which brings equal names together, and a repeated name is
+        // rejected as Add rejects it.
         fieldList.Sort(Comparer.Singleton);
+        for (int i = 1; i < fieldList.Count; i++)
+            if (fieldList[i].Name == fieldList[i - 1].Name) throw new GMNodeFieldAlreadyExistsException(fieldList[i].Name);
         Fields = fieldList.ToList();
     }
 
@@ -142,8 +145,8 @@ public class GMRecord : GMNode, IEnumerable<GMRecord.Field>
     {
         for (var i = 0; i < Fields.Count(); i = i + 1)
         {
-            // Lookup is exact and case-sensitive, but the sort ignores case, so "a" and "A" can
-            // both exist with their relative order set only by insertion.
+            // Lookup is exact and case-sensitive, so "a" and "A" can both exist; the sort puts
+            // them in ordinal order.
             if (Fields[i].Name == fieldName)
             {
                 return i;
@@ -227,8 +230,10 @@ public class GMRecord : GMNode, IEnumerable<GMRecord.Field>
 
         public int Compare(GMRecord.Field lhs, GMRecord.Field rhs)
         {
-            // Ordinal ignore-case gives a result that does not depend on culture.
-            return string.Compare(lhs.Name, rhs.Name, StringComparison.OrdinalIgnoreCase);
+            // Ordinal ignore-case gives a result that does not depend on culture; names equal but
+            // for case fall back to ordinal order, so the order never depends on insertion.
+            int ignoringCase = string.Compare(lhs.Name, rhs.Name, StringComparison.OrdinalIgnoreCase);
+            return ignoringCase != 0 ? ignoringCase : string.CompareOrdinal(lhs.Name, rhs.Name);
         }
     }
 }
