@@ -20,7 +20,7 @@ public class ZALSATRAFileParseResult<T>
         UserNotes = userNotes;
         Deserialiser = deserialiser;
         OutwardLinkingActions = outwardLinkingActions;
-        FileImage = null;
+        FileImage = fileImage;
     }
 
     public int LinkingActionsCount => OutwardLinkingActions.Count;
