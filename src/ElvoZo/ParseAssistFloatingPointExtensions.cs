@@ -158,9 +158,9 @@ namespace ElvoZo
                     buffer[i++] = (char)c;
             }
 
-            // There has to be some data, and also something after the 'data', 
-            // implying the device is in the midst of giving the scanner numeric data.
-            if (i > 0 && i < bufferCapacity)
+            // There has to be some data, ending before the buffer is full; a run that fills the
+            // buffer may be longer than it, and is rejected.
+            if (i > 0 && i < buffer.Length)
                 return i;
 
             return 0; // no lexeme

@@ -632,8 +632,9 @@ public class ZALSATRAJsonUtf8TextReader
         int numLen = 0;
         try
         {
-            // Stops at the buffer size; a run that fills all fifty slots is rejected as too long.
-            while (numLen < len)
+            // Stops at the buffer size or the document end; a run that fills all fifty slots is
+            // rejected as too long.
+            while (numLen < len && index < doc.Length)
             {
                 byte ch = doc[index];
                 // Only copies number-like bytes; whether they form a valid number is left to the
@@ -677,7 +678,7 @@ public class ZALSATRAJsonUtf8TextReader
         try
         {
             // A single leading minus is allowed; a plus sign is not.
-            if (doc[index] == '-')
+            if (index < doc.Length && doc[index] == '-')
             {
                 isNeg = true;
                 ++index;

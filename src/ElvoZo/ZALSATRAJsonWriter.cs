@@ -164,7 +164,7 @@ namespace ElvoZo
 			if (source != null)
 				WithHorizontalFormattingDo(source, '{', '}', delegate(KeyValuePair<Int32, T> pair)
 				{
-					NamedFieldNoLeadComma(pair.Key.ToString());
+					NamedFieldNoLeadComma(pair.Key.ToString(System.Globalization.CultureInfo.InvariantCulture));
 					writeElementValue(pair.Value);
 				});
 			else
@@ -185,9 +185,8 @@ namespace ElvoZo
 		// Good writers avoid General Array and write the appropriate write<type>Array:
 		public void WriteNumericArray<T>(IEnumerable<T> source)
 		{
-			// ToString uses the current culture, which for these integer types only matters for
-			// the minus sign.
-			WriteNumericArrayStrings(source.Select(v => v.ToString()));
+			// Invariant culture keeps the minus sign ASCII whatever the current culture.
+			WriteNumericArrayStrings(source.Select(v => Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)));
 		}
 		public void WriteNumericArrayStrings(IEnumerable<string> source)
 		{
@@ -226,16 +225,14 @@ namespace ElvoZo
 			NamedFieldNoLeadComma(propertyName);
 		}
 		/// <summary>
-		/// The name is written byte by byte without escaping, so it must be plain ASCII without
-		/// quotes or backslashes.
+		/// The name is escaped and written as UTF-8, like a text value, so dictionary keys may hold
+		/// any text.
 		/// </summary>
 		private void NamedFieldNoLeadComma(string propertyName)
 		{
-			int n = propertyName.Length;
 			PossibleNewLineAndIndent();
 			AddAscii('"');
-			for (int i = 0; i < n; i++)
-				AddAscii(propertyName[i]);
+			FieldContentText(propertyName);
 			AddAscii('"');
 			AddAscii(':');
 		}

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using ElvoZo;
 
 namespace RenveLix;
@@ -45,10 +46,10 @@ public class GMNumber : GMNode
     /// Integer types write no decimal point or exponent, so the text round-trips through the
     /// parsing extensions.
     /// </summary>
-    public static GMNode Of(sbyte value) => GMNumber.OfLiterally(value.ToString());
-    public static GMNode Of(short value) => GMNumber.OfLiterally(value.ToString());
-    public static GMNode Of(int value) => GMNumber.OfLiterally(value.ToString());
-    public static GMNode Of(long value) => GMNumber.OfLiterally(value.ToString());
+    public static GMNode Of(sbyte value) => GMNumber.OfLiterally(value.ToString(CultureInfo.InvariantCulture));
+    public static GMNode Of(short value) => GMNumber.OfLiterally(value.ToString(CultureInfo.InvariantCulture));
+    public static GMNode Of(int value) => GMNumber.OfLiterally(value.ToString(CultureInfo.InvariantCulture));
+    public static GMNode Of(long value) => GMNumber.OfLiterally(value.ToString(CultureInfo.InvariantCulture));
     public static GMNode Of(byte value) => GMNumber.OfLiterally(value.ToString());
     public static GMNode Of(ushort value) => GMNumber.OfLiterally(value.ToString());
     public static GMNode Of(uint value) => GMNumber.OfLiterally(value.ToString());

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using ElvoZo;
 
@@ -87,19 +88,19 @@ public static class BasicTypesFunctions
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static void Write(ZALSATRAJsonWriter wtr, ref DateTime field)
-        => wtr.FieldContentQuotedText(field.ToString());
+        => wtr.FieldContentQuotedText(field.ToString("o"));
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static void Write(ZALSATRAJsonWriter wtr, ref sbyte field)
-        => wtr.FieldContentUnquotedASCII(field.ToString());
+        => wtr.FieldContentUnquotedASCII(field.ToString(CultureInfo.InvariantCulture));
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static void Write(ZALSATRAJsonWriter wtr, ref Int16 field)
-        => wtr.FieldContentUnquotedASCII(field.ToString());
+        => wtr.FieldContentUnquotedASCII(field.ToString(CultureInfo.InvariantCulture));
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static void Write(ZALSATRAJsonWriter wtr, ref Int32 field)
-        => wtr.FieldContentUnquotedASCII(field.ToString());
+        => wtr.FieldContentUnquotedASCII(field.ToString(CultureInfo.InvariantCulture));
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static void Write(ZALSATRAJsonWriter wtr, ref Int64 field)
-        => wtr.FieldContentUnquotedASCII(field.ToString());
+        => wtr.FieldContentUnquotedASCII(field.ToString(CultureInfo.InvariantCulture));
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static void Write(ZALSATRAJsonWriter wtr, ref byte field)

@@ -13,12 +13,12 @@ public class ReadWriteTests
     public void ParsedTextWritesBackInHouseStyleAndReparsesEqual()
     {
         var image = new byte[] { 0xEF, 0xBB, 0xBF }
-            .Concat(Utf8("{\"b\":[1,2,],\"a\":\"x\\ty\\u0041\",}")).ToArray();
+            .Concat(Utf8("{\"b\":[1,2,],\"a\":\"x\\ty\\u0041\",\"é\\\"\":0,}")).ToArray();
 
         GMNode tree = ZALSATRAJsonReader.ParseToDynamicTree(image, "first.yy");
         string text = tree.ToStringJsonFileImage();
 
-        Assert.Equal("{\n  \"a\":\"x\\tyA\",\n  \"b\":[1,2,],\n}", text);
+        Assert.Equal("{\n  \"a\":\"x\\tyA\",\n  \"b\":[1,2,],\n  \"é\\\"\":0,\n}", text);
         Assert.Equal(tree, ZALSATRAJsonReader.ParseToDynamicTree(Utf8(text), "again.yy"));
     }
 
@@ -35,6 +35,7 @@ public class ReadWriteTests
             Assert.True(record.TryFindValueOf("z", out var z));
             Assert.Null(z);
             Assert.Equal(GMBool.True, record.ValueOf("t"));
+            Assert.Equal("-2.5", ZALSATRAJsonReader.ParseToDynamicTree(Utf8("-2.5"), "end.yy").Number.Value);
         }
         finally
         {
@@ -60,7 +61,7 @@ public class ReadWriteTests
     {
         var tree = GMRecord.Of
             .Add("list", GMArray.Of(GMRecord.Of.Add("k", GMNumber.Of(1)).Add("j", GMBool.False), GMString.Of("s")))
-            .Add("nums", GMArray.Of(GMNumber.Of(1), GMNumber.Of(-2)))
+            .Add("nums", GMArray.Of(GMNumber.Of(1), TypedTests.UnderMinusSignCulture(() => GMNumber.Of(-2))))
             .Add("long", GMArray.From(Enumerable.Range(1000, 25).Select(i => GMNumber.Of(i))))
             .Add("text", GMString.Of("say \"hi\"\nbye"))
             .Add("f", GMNumber.Of(2.0))

@@ -74,6 +74,7 @@ public class TokenReaderTests
         Assert.True(Reader("-9223372036854775807 ").IsLong(out long min));
         Assert.Equal(-long.MaxValue, min);
         Assert.False(Reader("- 1").IsLong(out _));
+        Assert.False(Reader("").IsLong(out _));
         Assert.False(Reader("3000000000 ").IsInt(out _));
         Assert.False(Reader("-40000 ").IsShort(out _));
         Assert.False(Reader("256 ").IsByte(out _));
@@ -93,5 +94,6 @@ public class TokenReaderTests
         Assert.False(Reader("\"unterminated").IsString(out _));
         Assert.False(Reader("\"ab\"").IsProperty("ab"));
         Assert.True(Reader("\"-Infinity\" ").IsFloat(out float negative) && float.IsNegativeInfinity(negative));
+        Assert.True(Reader("2.5").IsDouble(out double atEnd) && atEnd == 2.5);
     }
 }

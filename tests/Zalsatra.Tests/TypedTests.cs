@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using ElvoZo;
 using QuariLia;
@@ -11,36 +12,50 @@ public class TypedTests
     static byte[] Utf8(string text) => Encoding.UTF8.GetBytes(text);
     static ZALSATRAJsonReader Reader(string text) => new("test", Utf8(text), new ZALSATRADeserialiserBase(), "name.yy");
 
+    internal static T UnderMinusSignCulture<T>(Func<T> run)
+    {
+        var saved = CultureInfo.CurrentCulture;
+        var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        culture.NumberFormat.NegativeSign = "\u2212";
+        CultureInfo.CurrentCulture = culture;
+        try { return run(); }
+        finally { CultureInfo.CurrentCulture = saved; }
+    }
+
     [Fact]
     public void WrittenRecordReadsBackFieldByField()
     {
-        var byId = new Dictionary<int, string> { [7] = "seven", [2] = "two" };
-        var byName = new Dictionary<string, int> { ["x"] = 1 };
-        int count = 42; double ratio = 0.25; bool flag = true; string title = "T\"1"; string missing = null;
-        char initial = 'Q'; var when = new DateTime(2026, 12, 14, 10, 30, 0);
+        var byId = new Dictionary<int, string> { [7] = "seven", [-2] = "two" };
+        var byName = new Dictionary<string, int> { ["x\"\\é"] = 1 };
+        int count = -42; double ratio = 0.25; bool flag = true; string title = "T\"1"; string missing = null;
+        char initial = 'Q'; var when = new DateTime(2026, 12, 14, 10, 30, 0, 123, DateTimeKind.Utc);
         var names = new List<string> { "a", "b" };
         var numbers = new[] { 3, -4 };
 
-        var w = new ZALSATRAJsonWriter("test", null);
-        w.StartRecord();
-        w.WriteTagAndVersion("Sample", 3);
-        w.NamedField("ById"); w.Dictionary(byId, v => BasicTypesFunctions.Write(w, ref v));
-        w.NamedField("ByName"); w.Dictionary(byName, v => BasicTypesFunctions.Write(w, ref v));
-        w.NamedField("Count"); BasicTypesFunctions.Write(w, ref count);
-        w.NamedField("Flag"); BasicTypesFunctions.Write(w, ref flag);
-        w.NamedField("Initial"); BasicTypesFunctions.Write(w, ref initial);
-        w.NamedField("Missing"); BasicTypesFunctions.Write(w, ref missing);
-        w.NamedField("Names"); w.Array(names, v => BasicTypesFunctions.Write(w, ref v));
-        w.NamedField("Numbers"); w.Array(numbers, v => BasicTypesFunctions.Write(w, ref v));
-        w.NamedField("Ratio"); BasicTypesFunctions.Write(w, ref ratio);
-        w.NamedField("Title"); BasicTypesFunctions.Write(w, ref title);
-        w.NamedField("When"); BasicTypesFunctions.Write(w, ref when);
-        w.EndRecord();
-        byte[] image = w.FileImage;
+        // A current culture whose minus sign is not ASCII must not reach the file.
+        byte[] image = UnderMinusSignCulture(() =>
+        {
+            var w = new ZALSATRAJsonWriter("test", null);
+            w.StartRecord();
+            w.WriteTagAndVersion("Sample", 3);
+            w.NamedField("ById"); w.Dictionary(byId, v => BasicTypesFunctions.Write(w, ref v));
+            w.NamedField("ByName"); w.Dictionary(byName, v => BasicTypesFunctions.Write(w, ref v));
+            w.NamedField("Count"); BasicTypesFunctions.Write(w, ref count);
+            w.NamedField("Flag"); BasicTypesFunctions.Write(w, ref flag);
+            w.NamedField("Initial"); BasicTypesFunctions.Write(w, ref initial);
+            w.NamedField("Missing"); BasicTypesFunctions.Write(w, ref missing);
+            w.NamedField("Names"); w.Array(names, v => BasicTypesFunctions.Write(w, ref v));
+            w.NamedField("Numbers"); w.Array(numbers, v => BasicTypesFunctions.Write(w, ref v));
+            w.NamedField("Ratio"); BasicTypesFunctions.Write(w, ref ratio);
+            w.NamedField("Title"); BasicTypesFunctions.Write(w, ref title);
+            w.NamedField("When"); BasicTypesFunctions.Write(w, ref when);
+            w.EndRecord();
+            return w.FileImage;
+        });
         Assert.Equal(
-            "{\n  \"$Sample\":\"v3\",\n  \"ById\":{\n    \"7\":\"seven\",\n    \"2\":\"two\",\n  },\n  \"ByName\":{\n    \"x\":1,\n  },\n" +
-            "  \"Count\":42,\n  \"Flag\":true,\n  \"Initial\":\"Q\",\n  \"Missing\":null,\n  \"Names\":[\n    \"a\",\n    \"b\",\n  ],\n" +
-            "  \"Numbers\":[3,-4,],\n  \"Ratio\":0.25,\n  \"Title\":\"T\\\"1\",\n  \"When\":\"12/14/2026 10:30:00\",\n}",
+            "{\n  \"$Sample\":\"v3\",\n  \"ById\":{\n    \"7\":\"seven\",\n    \"-2\":\"two\",\n  },\n  \"ByName\":{\n    \"x\\\"\\\\é\":1,\n  },\n" +
+            "  \"Count\":-42,\n  \"Flag\":true,\n  \"Initial\":\"Q\",\n  \"Missing\":null,\n  \"Names\":[\n    \"a\",\n    \"b\",\n  ],\n" +
+            "  \"Numbers\":[3,-4,],\n  \"Ratio\":0.25,\n  \"Title\":\"T\\\"1\",\n  \"When\":\"2026-12-14T10:30:00.1230000Z\",\n}",
             Encoding.UTF8.GetString(image));
 
         var r = new ZALSATRAJsonReader("test", image, new ZALSATRADeserialiserBase(), "name.yy");
