@@ -698,7 +698,7 @@ namespace ElvoZo
                     // Unsigned wraparound makes this a single range check: version 0 becomes
                     // ulong.MaxValue and fails, so only 1 to 1000 are accepted. A failed check
                     // returns -1 without moving m_index.
-                    if (parser.IsULong(out ulong version) && (version - 1) < 1000)
+                    if (parser.IsULong(out ulong version) && (version - 1) < ZALSATRATagAndVersionInfo.MaxVersion)
                     {
                         if (!parser.IsNextChar('\"'))
                             return -1;

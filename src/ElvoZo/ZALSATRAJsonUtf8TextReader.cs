@@ -155,7 +155,7 @@ public class ZALSATRAJsonUtf8TextReader
                             {
                                 // Zero is excluded so it can mean the empty-string version, and
                                 // values over 1000 count as malformed.
-                                if (vvalue > 0 && vvalue <= 1000)
+                                if (vvalue > 0 && vvalue <= ZALSATRATagAndVersionInfo.MaxVersion)
                                 {
                                     index = Index;
                                     if (doc[index] == '\"')
