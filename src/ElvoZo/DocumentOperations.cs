@@ -67,8 +67,7 @@ namespace ElvoZo
             }
             string preceeding = (startIndex == 0) ? "(array-start)" : "";
             string trailing = (endIndex == document.Length) ? "(array-end)" : "";
-            string result = preceeding + resultUpToDocEnd + trailing;
-            return result;
+            return preceeding + resultUpToDocEnd + trailing;
         }
 
         public static string BytesToDebugDescription(byte[] document, int startIndex, int endIndex)

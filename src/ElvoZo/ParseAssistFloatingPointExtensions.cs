@@ -40,7 +40,7 @@ namespace ElvoZo
                 {
                     // The parser moves only after a successful parse; a failed parse returns false
                     // with the position unchanged.
-                    parser.Advance(lexemeLength - 0);
+                    parser.Advance(lexemeLength);
                     parser.SkipWhitespace();
                     return true;
                 }
@@ -80,7 +80,7 @@ namespace ElvoZo
                 if (double.TryParse(numericEvaluationArray.AsSpan(0, lexemeLength),
                     NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out value))
                 {
-                    parser.Advance(lexemeLength - 0);
+                    parser.Advance(lexemeLength);
                     parser.SkipWhitespace();
                     return true;
                 }

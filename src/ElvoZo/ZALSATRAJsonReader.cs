@@ -58,8 +58,7 @@ namespace ElvoZo
                 string afterCut = DocumentOperations.Cutout(m_document, m_index, endCutout);
 
                 string ellipsisStart = startCutout > 0 ? "..." : "", ellipsisEnd = endCutout < m_document.Length ? "..." : "";
-                string body = $"Parser index [{m_index}], at (line,col={PositionString}):  {ellipsisStart}{beforeCut}<|>{afterCut}{ellipsisEnd}";
-                return body;
+                return $"Parser index [{m_index}], at (line,col={PositionString}):  {ellipsisStart}{beforeCut}<|>{afterCut}{ellipsisEnd}";
             }
         }
 

@@ -499,8 +499,7 @@ public class ZALSATRAJsonUtf8TextReader
                 index += 2;
             }
         }
-        string value = new string(tempArray.AsSpan(0, targetIndex));
-        return value;
+        return new string(tempArray.AsSpan(0, targetIndex));
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         void AssignChar(char ch) => tempArray[targetIndex++] = ch;

@@ -49,7 +49,7 @@ public class GMRecord : GMNode, IEnumerable<GMRecord.Field>
         fieldList.Sort(Comparer.Singleton);
         for (int i = 1; i < fieldList.Count; i++)
             if (fieldList[i].Name == fieldList[i - 1].Name) throw new GMNodeFieldAlreadyExistsException(fieldList[i].Name);
-        Fields = fieldList.ToList();
+        Fields = fieldList;
     }
 
     public int Count => Fields.Count;
@@ -70,7 +70,7 @@ public class GMRecord : GMNode, IEnumerable<GMRecord.Field>
             if (field.Name.StartsWith(@"$"))
             {
                 classTag = field.Name;
-                versionTag = (string) field.Node.String;
+                versionTag = field.Node.String;
                 return true;
             }
         }

@@ -178,8 +178,7 @@ namespace ElvoZo.Versioning
         {
             var array = GMArray.From(List.Select(TypeAndVersion.ToNode));
             // Writes the layout that LoadFromFileImage's first branch reads back.
-            var tree = GMRecord.Of.Add("$TypeVersionList", GMString.Of("")).Add("TypeVersionList", array);
-            return tree;
+            return GMRecord.Of.Add("$TypeVersionList", GMString.Of("")).Add("TypeVersionList", array);
         }
 
         private static Type DataContractAttributeType = typeof(DataContractAttribute);
