@@ -22,7 +22,7 @@ namespace ElvoZo
         readonly Func<TFilePath, bool> m_loadAfreshFunc;
         readonly ForEachReferencedFileDelegate m_forEachReferencedFileDo;  // This is a user callback that will find out-references.
         readonly AccessCheckDelegate<TFilePath> m_accessCheck; // This is a user callback that can veto outward references.
-        readonly TFilePathToUIStringDelegate m_TFilePathToUIStringFunc; // This is a user callback for UI strings from TFilePath
+        readonly TFilePathToUIStringDelegate m_filePathToUIStringFunc; // This is a user callback for UI strings from TFilePath
 
         // Private constructor; use the static Load method.
         ConcurrentFileSetLoader(IEnumerable<TFilePath> initialFilePaths,
@@ -34,10 +34,10 @@ namespace ElvoZo
             m_loadAfreshFunc = loadAfreshFunc;
             m_forEachReferencedFileDo = forEachReferencedFileDo;
             m_accessCheck = accessCheck;
-            m_TFilePathToUIStringFunc = filePathToUIString;
+            m_filePathToUIStringFunc = filePathToUIString;
             m_state = new OptimisticLockingSwitchables(
                 successes: ImmutableDictionary<TFilePath, TLoadedFile>.Empty,
-                failedTFilePaths: ImmutableHashSet<TFilePath>.Empty,
+                failedFilePaths: ImmutableHashSet<TFilePath>.Empty,
                 fileFailures: ImmutableStack<FileFailure<TFilePath>>.Empty,
                 filesInFlight: ImmutableArray<TFilePath>.Empty,
                 toConsiderLoading: ImmutableStack<TFilePath>.Empty.PushRange(initialFilePaths)
@@ -170,9 +170,9 @@ namespace ElvoZo
         {
             List<TFilePath> okOutwardReferences = null;
             List<Exception> outwardReferenceFailures = null;
-            forEachReferencedFileDo(referrerFileImage, referencedTFilePath =>
+            forEachReferencedFileDo(referrerFileImage, referencedFilePath =>
             {
-                Exception result = accessCheck(referrerFilePath, referencedTFilePath);
+                Exception result = accessCheck(referrerFilePath, referencedFilePath);
                 if (result != null)
                 {
                     if (outwardReferenceFailures == null)
@@ -183,7 +183,7 @@ namespace ElvoZo
                 {
                     if (okOutwardReferences == null)
                         okOutwardReferences = new List<TFilePath>();
-                    okOutwardReferences.Add(referencedTFilePath);
+                    okOutwardReferences.Add(referencedFilePath);
                 }
             });
             return (okOutwardReferences, outwardReferenceFailures);
@@ -196,7 +196,7 @@ namespace ElvoZo
             ImmutableInterlocked.Update(ref m_state, current => {
                 if (current.Successes.ContainsKey(filePath))
                     throw FileException(filePath, "ConcurrentFileSetLoader has failed because file is already successfully loaded.");
-                if (current.FailedTFilePaths.Contains(filePath))
+                if (current.FailedFilePaths.Contains(filePath))
                     throw FileException(filePath, "ConcurrentFileSetLoader has failed because file is already marked as failed.");
                 if (!current.FilesInFlight.Contains(filePath))
                     throw FileException(filePath, "ConcurrentFileSetLoader has failed.  This file cannot be recorded as loaded, as it wasn't in-flight.");
@@ -216,13 +216,13 @@ namespace ElvoZo
             ImmutableInterlocked.Update(ref m_state, current => {
                 if (current.Successes.ContainsKey(filePath))
                     throw FileException(filePath, "ConcurrentFileSetLoader has failed because file is already successfully loaded.");
-                if (current.FailedTFilePaths.Contains(filePath))
+                if (current.FailedFilePaths.Contains(filePath))
                     throw FileException(filePath, "ConcurrentFileSetLoader has failed because file is already marked as failed.");
                 if (!current.FilesInFlight.Contains(filePath))
                     throw FileException(filePath, "ConcurrentFileSetLoader has failed.  This file cannot be recorded as loaded, as it wasn't in-flight.");
 
                 var updatedFilesInFlight = current.FilesInFlight.Remove(filePath);
-                var updatedFailedTFilePaths = current.FailedTFilePaths.Add(filePath);
+                var updatedFailedFilePaths = current.FailedFilePaths.Add(filePath);
                 // Select is lazy, but PushRange enumerates it at once inside this attempt. A retry
                 // builds it again from the same exceptions.
                 var newFailures = exceptionResults.Select(ex => new FileFailure<TFilePath>(filePath, ex));
@@ -230,14 +230,14 @@ namespace ElvoZo
 
                 // ToConsiderLoading is kept unchanged on failure, so references from a failed file
                 // are never followed.
-                return current.WithFailure(updatedFilesInFlight, updatedFailedTFilePaths, updatedFileFailures);
+                return current.WithFailure(updatedFilesInFlight, updatedFailedFilePaths, updatedFileFailures);
             });
         }
 
         System.Exception FileException(TFilePath filePath, string message)
         {
             return new ConcurrentFileSetLoaderException(
-                ExceptionFileMessage(m_TFilePathToUIStringFunc(filePath), message)
+                ExceptionFileMessage(m_filePathToUIStringFunc(filePath), message)
             );
         }
 
@@ -252,10 +252,10 @@ namespace ElvoZo
         string AccessDeniedReportFor(TFilePath referrerFilePath, List<TFilePath> outwardReferenceAccessViolations)
         {
             List<string> reportLines = new List<string>();
-            reportLines.Add(m_TFilePathToUIStringFunc(referrerFilePath) + ": Access denied to:");
+            reportLines.Add(m_filePathToUIStringFunc(referrerFilePath) + ": Access denied to:");
             foreach (TFilePath deniedFilePath in outwardReferenceAccessViolations)
             {
-                string refName = m_TFilePathToUIStringFunc(deniedFilePath);
+                string refName = m_filePathToUIStringFunc(deniedFilePath);
                 reportLines.Add("- " + refName);
             }
             return string.Join(Environment.NewLine, reportLines);
@@ -274,30 +274,30 @@ namespace ElvoZo
             /// </summary>
             public readonly ImmutableArray<TFilePath> FilesInFlight;
             public readonly ImmutableDictionary<TFilePath, TLoadedFile> Successes;
-            public readonly ImmutableHashSet<TFilePath> FailedTFilePaths;
+            public readonly ImmutableHashSet<TFilePath> FailedFilePaths;
             public readonly ImmutableStack<FileFailure<TFilePath>> FileFailures;
 
             public OptimisticLockingSwitchables(
                 ImmutableDictionary<TFilePath, TLoadedFile> successes,
-                ImmutableHashSet<TFilePath> failedTFilePaths,
+                ImmutableHashSet<TFilePath> failedFilePaths,
                 ImmutableStack<FileFailure<TFilePath>> fileFailures,
                 ImmutableArray<TFilePath> filesInFlight,
                 ImmutableStack<TFilePath> toConsiderLoading)
             {
                 Successes = successes;
-                FailedTFilePaths = failedTFilePaths;
+                FailedFilePaths = failedFilePaths;
                 FileFailures = fileFailures;
                 FilesInFlight = filesInFlight;
                 ToConsiderLoading = toConsiderLoading;
             }
 
-            public bool IsNew(TFilePath filePath) => !FilesInFlight.Contains(filePath) && !Successes.ContainsKey(filePath) && !FailedTFilePaths.Contains(filePath);
+            public bool IsNew(TFilePath filePath) => !FilesInFlight.Contains(filePath) && !Successes.ContainsKey(filePath) && !FailedFilePaths.Contains(filePath);
 
             internal OptimisticLockingSwitchables WithNewJobTakenChanges(ImmutableStack<TFilePath> updatedConsiderations, ImmutableArray<TFilePath> updatedFilesInFlightList)
             {
                 return new OptimisticLockingSwitchables(
                     this.Successes,
-                    this.FailedTFilePaths,
+                    this.FailedFilePaths,
                     this.FileFailures,
                     updatedFilesInFlightList,
                     updatedConsiderations
@@ -308,7 +308,7 @@ namespace ElvoZo
             {
                 return new OptimisticLockingSwitchables(
                     successes: updatedSuccesses,
-                    failedTFilePaths: this.FailedTFilePaths,
+                    failedFilePaths: this.FailedFilePaths,
                     fileFailures: this.FileFailures,
                     filesInFlight: updatedFilesInFlight,
                     toConsiderLoading: updatedConsiderations
@@ -316,11 +316,11 @@ namespace ElvoZo
             }
 
 
-            internal OptimisticLockingSwitchables WithFailure(ImmutableArray<TFilePath> updatedFilesInFlight, ImmutableHashSet<TFilePath> updatedFailedTFilePaths, ImmutableStack<FileFailure<TFilePath>> updatedFileFailures)
+            internal OptimisticLockingSwitchables WithFailure(ImmutableArray<TFilePath> updatedFilesInFlight, ImmutableHashSet<TFilePath> updatedFailedFilePaths, ImmutableStack<FileFailure<TFilePath>> updatedFileFailures)
             {
                 return new OptimisticLockingSwitchables(
                     successes: this.Successes,
-                    failedTFilePaths: updatedFailedTFilePaths,
+                    failedFilePaths: updatedFailedFilePaths,
                     fileFailures: updatedFileFailures,
                     filesInFlight: updatedFilesInFlight,
                     toConsiderLoading: this.ToConsiderLoading
@@ -331,7 +331,7 @@ namespace ElvoZo
             {
                 return new OptimisticLockingSwitchables(
                     successes: this.Successes,
-                    failedTFilePaths: this.FailedTFilePaths,
+                    failedFilePaths: this.FailedFilePaths,
                     fileFailures: this.FileFailures,
                     filesInFlight: this.FilesInFlight,
                     toConsiderLoading: stack

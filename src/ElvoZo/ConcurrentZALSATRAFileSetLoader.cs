@@ -63,13 +63,13 @@ namespace ElvoZo
             throw new ConcurrentFileSetLoaderException($"No object is available for the file path because the path is not found.");
         }
         
-        public IEnumerable<(TFilePath filePath, TLoadedFile ZALSATRAFileParseResult)> GetAllObjects(IEnumerable<TFilePath> filePaths) =>
+        public IEnumerable<(TFilePath filePath, TLoadedFile LoadResult)> GetAllObjects(IEnumerable<TFilePath> filePaths) =>
             filePaths.Select(filePath => (filePath, GetObjectForFile(filePath)));
         
         /// <summary>
         /// Throws if any file failed, so callers never mistake a partial set for a complete one.
         /// </summary>
-        public IEnumerable<(TFilePath filePath, TLoadedFile GMSCouldBeJsonFileParseResult)> ParseResultsOfAllLoadedFiles =>
+        public IEnumerable<(TFilePath filePath, TLoadedFile LoadResult)> ParseResultsOfAllLoadedFiles =>
             FileFailures.Any() ? throw new ConcurrentFileSetLoaderException($"Cannot iterate all files because some failed to load.") : ParseResultsOfAllSuccesses;
         
         public IEnumerable<(TFilePath filePath, TLoadedFile LoadResult)> ParseResultsOfAllSuccesses

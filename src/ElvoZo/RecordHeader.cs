@@ -43,7 +43,7 @@ namespace ElvoZo
         /// <param name="asciiTagString"></param>
         /// <param name="versionRequired"></param>
         /// <returns></returns>
-        /// <exception cref="UnexpectedMismatchedSerialisationVersionException"></exception>
+        /// <exception cref="ZALSATRAFastReaderRecordVersionMismatchException"></exception>
         public bool IsTag(string asciiTagString,  int versionRequired, ZALSATRAJsonReader rdr)
         {
             // The tag is compared byte by byte with the document starting at TagPosition, so
